@@ -1,5 +1,3 @@
-using Torrozo.Core.RT.Alarm;
-using Torrozo.Core.RT.Data;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Fsm;
@@ -12,7 +10,7 @@ using Torrozo.Core.Backend;
 using Torrozo.Core.Util;
 using Torrozo.Hestia.Common;
 using Torrozo.Hestia.RT.Device;
-using Torrozo.Hestia.RT.Device.DeviceModel;
+using static Torrozo.Hestia.RT.Device.DeviceModel;
 using Torrozo.Hestia.RT.MaterialTracking;
 using Torrozo.Hestia.RT.Module;
 using Torrozo.Hestia.RT.Process;
@@ -98,10 +96,8 @@ namespace Torrozo.RT
                 {
                     if (arg == null)
                     {
-                        // A null argument adds "NULL," with no trailing space, so the
-                        // two-character trim below cuts only the comma when the last argument is
-                        // null, leaving "(x, NUL)".
-                        temp += "NULL,";
+                        // A null argument prints as "NULL", separated like any other.
+                        temp += "NULL, ";
                     }
                     else
                     {

@@ -133,6 +133,7 @@ namespace Torrozo.RT.FactoryAutomation
 
             _gem.CommunicationStateChanged += OnCommunicationStateChanged;
 
+            _gem.RemoteCommandS2F41In += _gem_RemoteCommandS2F41In;
             _gem.RemoteCommandS2F49In += _gem_RemoteCommandS2F49In;
             _gem.PrimaryMessageIn += _gem_PrimaryMessageIn;
 

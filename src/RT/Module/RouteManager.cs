@@ -6,7 +6,7 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Hestia.Common;
-using Torrozo.Hestia.RT.Device.DeviceModel;
+using static Torrozo.Hestia.RT.Device.DeviceModel;
 using Torrozo.Hestia.RT.Module;
 using Torrozo.Hestia.RT.MaterialTracking;
 using Torrozo.Hestia.RT.Device;
@@ -217,18 +217,14 @@ namespace Torrozo.RT.Module
         }
 
         /// <summary>
-        /// Waits more than 500 elapsed units in Reset before the state is checked; only a return of
-        /// true moves to IDLE.
+        /// Waits more than 500 ms in Reset, then moves to IDLE.
         /// </summary>
         bool fReset(object[] objs)
         {
             int ticks = fsm.ElapsedTime;
             if (ticks > 500)
             {
-                if (fsm.State == (int)STATE.ERROR)
-                    return true;
-                else
-                    return false;
+                return true;
             }
             return false;
         }

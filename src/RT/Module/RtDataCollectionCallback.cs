@@ -1,5 +1,4 @@
 using Torrozo.Common.Util;
-using Torrozo.Core.RT.Data;
 using Torrozo.Core.RT.DataCollection;
 using Torrozo.Core.RT.Event;
 using Torrozo.Hestia.Common;

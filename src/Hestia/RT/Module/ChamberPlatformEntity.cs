@@ -11,7 +11,7 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Torrozo.Core.Utilities;
 using Torrozo.Hestia.Common;
-using Torrozo.Hestia.RT.Device.DeviceModel;
+using static Torrozo.Hestia.RT.Device.DeviceModel;
 using Torrozo.Hestia.RT.Module;
 using Torrozo.Hestia.RT.Properties;
 
@@ -25,6 +25,11 @@ namespace Torrozo.Hestia.RT.Module
             Offline,
             Error,
             ProcessDone
+        }
+
+        public static ChamberPlatformEntity Instance
+        {
+            get { return Singleton<ChamberPlatformEntity>.Instance; }
         }
 
         private string _recipeName;
@@ -123,6 +128,12 @@ namespace Torrozo.Hestia.RT.Module
                 null,
                 ChamberPlatformState.Error);
 
+            // The permission timeout of the wait-load monitor.
+            Transition(ChamberPlatformState.OnlineWaitLoad,
+                MSG.Error,
+                null,
+                ChamberPlatformState.Error);
+
             // The only exit from Error is ProcessDone, and FsmProcessDone vetoes it until the
             // chamber is auto, idle, lid open and a recipe is selected.
             Transition(ChamberPlatformState.Error,
@@ -183,9 +194,7 @@ namespace Torrozo.Hestia.RT.Module
         {
             if (fsm.FindTransition(fsm.State, msg) == false)
             {
-                // The state is cast to PMState for the message, so the printed name comes from
-                // that enum, not ChamberPlatformState.
-                reason = string.Format(Resources._0IsIn1CanNotDo2, Name, (PMState)fsm.State, (MSG)msg);
+                reason = string.Format(Resources._0IsIn1CanNotDo2, Name, (ChamberPlatformState)fsm.State, (MSG)msg);
                 return false;
             }
             reason = "";

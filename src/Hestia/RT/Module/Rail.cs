@@ -10,7 +10,7 @@ using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Torrozo.Hestia.RT.Device.Custom;
-using Torrozo.Hestia.RT.Device.DeviceModel;
+using static Torrozo.Hestia.RT.Device.DeviceModel;
 
 namespace Torrozo.Hestia.RT.Module
 {

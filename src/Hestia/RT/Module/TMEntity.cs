@@ -1,0 +1,39 @@
+using Torrozo.Core.RT.Fsm;
+using static Torrozo.Hestia.RT.Device.DeviceModel;
+
+namespace Torrozo.Hestia.RT.Module
+{
+    /// <summary>
+    /// The transfer module; Reset resets the transfer platform.
+    /// </summary>
+    public class TMEntity : Entity, IEntity
+    {
+        public enum STATE
+        {
+            Idle
+        }
+
+        public enum MSG
+        {
+            Reset
+        }
+
+        public TMEntity()
+        {
+            fsm = new StateMachine<TMEntity>("TM", (int)STATE.Idle, 100);
+            Transition(STATE.Idle, MSG.Reset, fReset, STATE.Idle);
+        }
+
+        public bool Check(int msg, out string reason, object[] args)
+        {
+            reason = "";
+            return fsm.FindTransition(fsm.State, msg);
+        }
+
+        private bool fReset(object[] param)
+        {
+            TransferPlatform.Reset();
+            return false;
+        }
+    }
+}
