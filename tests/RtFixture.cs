@@ -42,3 +42,41 @@ namespace Torrozo.Tests
         }
     }
 }
+
+namespace Torrozo.Tests
+{
+    using System.Linq;
+    using Torrozo.Core.RT.Event;
+    using Torrozo.Core.RT.OperationCenter;
+    using Torrozo.Hestia.RT.Module;
+
+    public static class Rt
+    {
+        /// <summary>
+        /// Clears every input and resets alarms, chamber, devices, job and TM as the operator does.
+        /// </summary>
+        public static void Reset()
+        {
+            foreach (var di in IO.DI.Values)
+                di.Value = false;
+            OP.DoOperation("AlarmResetFull");
+            Assert.True(Wait.Until(() => PMEntity.Instance.IsIdle));
+            Thread.Sleep(300);
+        }
+
+        public static bool Do(string name, params object[] args)
+        {
+            return OP.DoOperation(name, args);
+        }
+
+        public static bool Do(string name, string output)
+        {
+            return OP.DoOperation(name) && Wait.Until(() => IO.DO[output].Value);
+        }
+
+        public static int Alarms(string text)
+        {
+            return EV.GetAlarmEvents().Count(x => x.Description.Contains(text));
+        }
+    }
+}

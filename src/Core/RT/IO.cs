@@ -26,7 +26,11 @@ namespace Torrozo.Core.RT.IOCore
         public bool Value
         {
             get { return IO.DIValues[Index]; }
-            set { IO.DIValues[Index] = value; }
+            set
+            {
+                lock (IO.InputLock)
+                    IO.DIValues[Index] = value;
+            }
         }
     }
 
@@ -48,7 +52,11 @@ namespace Torrozo.Core.RT.IOCore
         public float Value
         {
             get { return IO.AIValues[Index]; }
-            set { IO.AIValues[Index] = value; }
+            set
+            {
+                lock (IO.InputLock)
+                    IO.AIValues[Index] = value;
+            }
         }
     }
 
@@ -69,6 +77,11 @@ namespace Torrozo.Core.RT.IOCore
     /// </summary>
     public static class IO
     {
+        /// <summary>
+        /// Held while an input is set and while the PLC exchange reads and copies the inputs, so
+        /// a set input is never overwritten by an older read.
+        /// </summary>
+        public static readonly object InputLock = new object();
         public static readonly bool[] DIValues = new bool[500];
         public static readonly bool[] DOValues = new bool[500];
         public static readonly float[] AIValues = new float[200];
@@ -193,10 +206,13 @@ namespace Torrozo.Core.RT.PLC
 
         private bool Exchange(object[] param)
         {
-            if (_device.Read(_buffer.Input))
+            lock (Torrozo.Core.RT.IOCore.IO.InputLock)
             {
-                _buffer.UpdateDI(Torrozo.Core.RT.IOCore.IO.DIValues);
-                _buffer.UpdateAI(Torrozo.Core.RT.IOCore.IO.AIValues);
+                if (_device.Read(_buffer.Input))
+                {
+                    _buffer.UpdateDI(Torrozo.Core.RT.IOCore.IO.DIValues);
+                    _buffer.UpdateAI(Torrozo.Core.RT.IOCore.IO.AIValues);
+                }
             }
             _buffer.UpdateDO(Torrozo.Core.RT.IOCore.IO.DOValues);
             _buffer.UpdateAO(Torrozo.Core.RT.IOCore.IO.AOValues);
