@@ -59,6 +59,7 @@ namespace Torrozo.Tests
         {
             foreach (var di in IO.DI.Values)
                 di.Value = false;
+            OP.DoOperation("Abort");
             OP.DoOperation("AlarmResetFull");
             Assert.True(Wait.Until(() => PMEntity.Instance.IsIdle));
             Thread.Sleep(300);
@@ -69,7 +70,7 @@ namespace Torrozo.Tests
             return OP.DoOperation(name, args);
         }
 
-        public static bool Do(string name, string output)
+        public static bool DoUntil(string name, string output)
         {
             return OP.DoOperation(name) && Wait.Until(() => IO.DO[output].Value);
         }
@@ -77,6 +78,42 @@ namespace Torrozo.Tests
         public static int Alarms(string text)
         {
             return EV.GetAlarmEvents().Count(x => x.Description.Contains(text));
+        }
+    }
+}
+
+namespace Torrozo.Tests
+{
+    using System.Collections.Generic;
+    using Torrozo.Core.RT.Event;
+
+    /// <summary>
+    /// Collects the events fired while it is alive.
+    /// </summary>
+    public class Events : System.IDisposable
+    {
+        public readonly List<EventItem> Items = new List<EventItem>();
+
+        public Events()
+        {
+            EventManager.Instance.FireEvent += Add;
+        }
+
+        private void Add(EventItem item)
+        {
+            lock (Items)
+                Items.Add(item);
+        }
+
+        public bool Has(string name, string text = "")
+        {
+            lock (Items)
+                return Items.Exists(x => x.EventEnum == name && x.Description.Contains(text));
+        }
+
+        public void Dispose()
+        {
+            EventManager.Instance.FireEvent -= Add;
         }
     }
 }
