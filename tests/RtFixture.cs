@@ -59,6 +59,7 @@ namespace Torrozo.Tests
         {
             foreach (var di in IO.DI.Values)
                 di.Value = false;
+            OP.DoOperation("JobStop");
             OP.DoOperation("Abort");
             OP.DoOperation("AlarmResetFull");
             Assert.True(Wait.Until(() => PMEntity.Instance.IsIdle));
