@@ -32,12 +32,6 @@ namespace Torrozo.Tests
             Wait.Set("DI_ChamberDoorCloseInterlock", true);
         }
 
-        public static void SetTag(int rail, string tag)
-        {
-            var scanner = (IoBarcodeScanner)typeof(Rail).GetField("_scanner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TransferPlatform._Rails[rail]);
-            scanner.Tag = tag;
-        }
-
         [Fact]
         public void JobFeedsRunsTheRecipeAndWaitsForTheNextLoad()
         {
@@ -95,7 +89,7 @@ namespace Torrozo.Tests
         {
             using (var events = new Events())
             {
-                SetTag(0, "tag");
+                Rt.SetTag(0, "tag");
                 Wait.Set("DI_Rail1_StopBit", true);
                 Assert.True(Wait.Until(() => IO.DO["DO_ScanSucceeded"].Value));
                 var read = events.Items.Find(x => x.EventEnum == "CarrierReadID");
@@ -123,7 +117,7 @@ namespace Torrozo.Tests
             SC.SetItemValue("System_HostRequestTimeout", 1);
             try
             {
-                SetTag(1, "late");
+                Rt.SetTag(1, "late");
                 Wait.Set("DI_Rail2_StopBit", true);
                 Assert.True(Wait.Until(() => IO.DO["DO_ScanFailed"].Value, 4000));
                 Assert.NotNull(Torrozo.Core.RT.Event.EV.GetAlarmEvents().Find(x => x.Source == "HostFail"));

@@ -76,6 +76,15 @@ namespace Torrozo.Tests
             return OP.DoOperation(name) && Wait.Until(() => IO.DO[output].Value);
         }
 
+        /// <summary>
+        /// The rail's scanner answers with the tag.
+        /// </summary>
+        public static void SetTag(int rail, string tag)
+        {
+            var scanner = typeof(Rail).GetField("_scanner", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Torrozo.Hestia.RT.Device.DeviceModel.TransferPlatform._Rails[rail]);
+            ((Torrozo.Hestia.RT.Device.Custom.IoBarcodeScanner)scanner).Tag = tag;
+        }
+
         public static int Alarms(string text)
         {
             return EV.GetAlarmEvents().Count(x => x.Description.Contains(text));

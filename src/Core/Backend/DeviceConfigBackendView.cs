@@ -25,7 +25,7 @@ namespace Torrozo.Core.Backend
                 foreach (XmlElement node in doc.DocumentElement.ChildNodes.OfType<XmlElement>())
                 {
                     string attributes = string.Join("; ", node.Attributes.Cast<XmlAttribute>().Select(a => a.Name + "=" + a.Value));
-                    list.Items.Add(new ListViewItem(new[] { node.GetAttribute("id"), node.GetAttribute("class"), attributes }));
+                    list.Items.Add(new ListViewItem(new[] { node.GetAttribute("id"), node.Name, attributes }));
                 }
             }
             Controls.Add(list);
