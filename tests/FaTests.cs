@@ -212,6 +212,8 @@ namespace Torrozo.Tests
         {
             EV.PostMessage("Test", EventEnum.DefaultAlarm, "boom");
             Assert.True(Wait.Until(() => _gem.GetSentAlarms().Any(x => x.Tag == "DefaultAlarm" && x.DataItem[0]["ALTX"].ToString().Contains("boom"))));
+            Rt.Do("AlarmResetFull");
+            Assert.True(Wait.Until(() => _gem.GetSentAlarms().Last().Tag == "DefaultAlarm" && _gem.GetSentAlarms().Last().DataItem[0]["ALCD"].ToString() == "0"));
 
             EV.Notify("CarrierReadID", new System.Collections.Generic.Dictionary<string, string> { { "PortID", "P1" }, { "LotId", "Rail1:abc;" } });
             Assert.True(Wait.Until(() => _gem.GetSentMessages().Any(x => x.Stream == 6 && x.Function == 11 && x.DataItem[0][2]["LotId"].ToString() == "Rail1:abc;")));

@@ -50,7 +50,11 @@ namespace Torrozo.Tests
 
             Assert.True(Rt.Do("JobStop"));
             Assert.True(Wait.Until(() => State() == ChamberPlatformState.Offline && !IO.DO["DO_ask__feeding_"].Value));
-            Assert.False(Rt.Do("JobProcessDone"));
+            using (var events = new Events())
+            {
+                Assert.False(Rt.Do("JobProcessDone"));
+                Assert.True(events.Has("DefaultError", "ChamberPlatform is in Offline, can not do ProcessDone"));
+            }
         }
 
         [Fact]

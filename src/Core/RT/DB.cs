@@ -214,7 +214,7 @@ namespace Torrozo.Core.RT.Core
 
         private bool Clean()
         {
-            foreach (var file in Directory.GetFiles(Torrozo.Common.Util.PathManager.GetLogDir(), "*FA*"))
+            foreach (var file in Directory.GetFiles(Torrozo.Common.Util.PathManager.GetLogDir(), "FabConnect*"))
             {
                 if (File.GetLastWriteTime(file) < DateTime.Now.AddDays(-30))
                     File.Delete(file);
