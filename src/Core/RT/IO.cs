@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 using Torrozo.Core.RT.Fsm;
 using Torrozo.Core.RT.Log;
@@ -127,16 +128,6 @@ namespace Torrozo.Core.RT.IOCore
                 return null;
             }
             return accessor;
-        }
-    }
-
-    internal static class XmlNodeListExtension
-    {
-        public static IEnumerable<T> OfType<T>(this XmlNodeList list) where T : class
-        {
-            foreach (var node in list)
-                if (node is T)
-                    yield return (T)node;
         }
     }
 }
