@@ -15,16 +15,14 @@ namespace Torrozo.Tests
         }
 
         [Fact]
-        public void ReachesIdleWhenInitCompletesAndAgainAfterReset()
+        public void ReachesIdleAfterStartAndAgainAfterReset()
         {
-            Wait.Set("DI_Init_Completed", true);
             Assert.True(Wait.Until(() => State() == "IDLE"));
             Assert.True(Singleton<RouteManager>.Instance.Running);
 
             Singleton<RouteManager>.Instance.PostMsg(RouteManager.MSG.RESET);
             Assert.True(Wait.Until(() => State() == "Reset", 1000));
             Assert.True(Wait.Until(() => State() == "IDLE", 3000));
-            Wait.Set("DI_Init_Completed", false);
         }
     }
 }

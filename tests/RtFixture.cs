@@ -14,6 +14,11 @@ namespace Torrozo.Tests
         public RtFixture()
         {
             Torrozo.RT.RtApplication.Initialize();
+            // The PLC reports the transfer platform initialised, so the init routine ends DONE
+            // whatever test runs first.
+            Wait.Set("DI_Init_Completed", true);
+            Wait.Until(() => Torrozo.Core.Util.Singleton<Torrozo.RT.Module.RouteManager>.Instance.Running);
+            Wait.Set("DI_Init_Completed", false);
         }
     }
 
