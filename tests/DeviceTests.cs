@@ -33,8 +33,14 @@ namespace Torrozo.Tests
             Assert.True(TransferPlatform.HasError);
             Assert.True(Wait.Until(() => PMEntity.Instance.IsError));
 
-            Rt.Do("AlarmResetFull");
-            Assert.True(Wait.Until(() => Rt.Alarms(Resources.MaterialNotClearedAlarm) == 1));
+            using (var events = new Events())
+            {
+                Rt.Do("AlarmResetFull");
+                Assert.True(Wait.Until(() => Rt.Alarms(Resources.MaterialNotClearedAlarm) == 1));
+                Thread.Sleep(300);
+                // The platform is reset once: its reset and the job's each drop the scan signals.
+                Assert.Equal(2, events.Items.Count(x => x.Description.Contains("PLC扫码 信号复位")));
+            }
             Wait.Set("DI_Material_not_cleared_alarm", false);
             Assert.False(TransferPlatform.HasError);
         }
@@ -126,6 +132,32 @@ namespace Torrozo.Tests
             Assert.True(Wait.Until(() => !TransferPlatform._Rails[1].StopSignal));
         }
 
+        [Fact]
+        public void StopSensorBlipRaisesNoDelayedStopSignal()
+        {
+            SC.SetItemValue("System_IsSendEAPBeforeEnter", true);
+            SC.SetItemValue("BarcodeConfig_EnableBarcode", true);
+            try
+            {
+                var doc = new XmlDocument();
+                doc.Load(PathManager.GetCfgDir() + "DeviceModel.xml");
+                var rail = new Rail("TM", (XmlElement)doc.SelectSingleNode("//Rail[@id='Rail1']"));
+                Wait.Set("DI_Rail1_StopBit", true);
+                rail.Monitor();
+                Thread.Sleep(500);
+                Wait.Set("DI_Rail1_StopBit", false);
+                rail.Monitor();
+                Thread.Sleep(1700);
+                rail.Monitor();
+                Assert.False(rail.StopSignal);
+            }
+            finally
+            {
+                SC.SetItemValue("System_IsSendEAPBeforeEnter", false);
+                SC.SetItemValue("BarcodeConfig_EnableBarcode", false);
+            }
+        }
+
         private static Process Start(string file, string args)
         {
             return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardInput = true });
@@ -156,6 +188,8 @@ namespace Torrozo.Tests
                     Thread.Sleep(200);
                     return rail.ReadTag();
                 }));
+                Assert.Equal("x;A;N/A;B", rail.MaterialTag);
+                Assert.True(rail.ReadTag());
                 Assert.Equal("x;A;N/A;B", rail.MaterialTag);
 
                 rail.Clear();

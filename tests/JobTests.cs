@@ -58,6 +58,13 @@ namespace Torrozo.Tests
         }
 
         [Fact]
+        public void JobStartWithoutRecipeFailsAndLeavesThePlatform()
+        {
+            Assert.False(Rt.Do("JobStart"));
+            Assert.Equal(ChamberPlatformState.Offline, State());
+        }
+
+        [Fact]
         public void HostPermissionIsAwaitedAndItsAbsenceIsAnError()
         {
             ChamberPlatformEntity.Instance.System_IsSendEAPBeforeEnter = true;

@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Fsm;
+using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
@@ -45,7 +47,16 @@ namespace Torrozo.Hestia.RT.Module
 
             OP.Subscribe("JobStart", (name, args) =>
             {
-                ChamberPlatformEntity.Instance.SetAutoRecipe((string)args[0], args.Length > 1 ? (string)args[1] : "");
+                try
+                {
+                    ChamberPlatformEntity.Instance.SetAutoRecipe((string)args[0], args.Length > 1 ? (string)args[1] : "");
+                }
+                catch (Exception ex)
+                {
+                    // A missing or wrongly typed argument is logged and the call fails.
+                    LOG.Error(string.Format(Resources.RTEntity_Invoke_Invoke0Exception, name), ex);
+                    return false;
+                }
                 return PostChamberPlatform(ChamberPlatformEntity.MSG.Online);
             });
             OP.Subscribe("JobStop", (name, args) => PostChamberPlatform(ChamberPlatformEntity.MSG.Offline));

@@ -142,9 +142,10 @@ namespace Torrozo.Hestia.RT.Module
                 }
             }
 
-            // A falling edge clears StopSignal at once in both modes.
+            // A falling edge clears StopSignal at once in both modes, and stops a pending delay.
             if (_trigStopSig.T)
             {
+                _stopwatch.Reset();
                 StopSignal = false;
                 EV.PostMessage(Module, EventEnum.DefaultInformation, $"轨道 {Number} 停止位消失");
             }
@@ -230,8 +231,8 @@ namespace Torrozo.Hestia.RT.Module
                     {
                         strArray.Add("N/A");
                     }
-                    // MaterialTag is appended to, not assigned, so the fields are rejoined with
-                    // ";" onto whatever the property already holds.
+                    // The tag is built from this scan only, the fields rejoined with ";".
+                    MaterialTag = string.Empty;
                     for (int i = 0; i < strArray.Count; i++)
                     {
                         if (i == strArray.Count - 1)

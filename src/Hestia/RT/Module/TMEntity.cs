@@ -1,10 +1,10 @@
 using Torrozo.Core.RT.Fsm;
-using static Torrozo.Hestia.RT.Device.DeviceModel;
 
 namespace Torrozo.Hestia.RT.Module
 {
     /// <summary>
-    /// The transfer module; Reset resets the transfer platform.
+    /// The transfer module; Reset leaves the transfer platform to DeviceEntity, which resets every
+    /// device, so one alarm reset resets the platform once.
     /// </summary>
     public class TMEntity : Entity, IEntity
     {
@@ -32,7 +32,6 @@ namespace Torrozo.Hestia.RT.Module
 
         private bool fReset(object[] param)
         {
-            TransferPlatform.Reset();
             return false;
         }
     }
