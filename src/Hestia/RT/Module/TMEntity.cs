@@ -21,18 +21,13 @@ namespace Torrozo.Hestia.RT.Module
         public TMEntity()
         {
             fsm = new StateMachine<TMEntity>("TM", (int)STATE.Idle, 100);
-            Transition(STATE.Idle, MSG.Reset, fReset, STATE.Idle);
+            Transition(STATE.Idle, MSG.Reset, null, STATE.Idle);
         }
 
         public bool Check(int msg, out string reason, object[] args)
         {
             reason = "";
             return fsm.FindTransition(fsm.State, msg);
-        }
-
-        private bool fReset(object[] param)
-        {
-            return false;
         }
     }
 }
