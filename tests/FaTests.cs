@@ -168,11 +168,12 @@ namespace Torrozo.Tests
                 list.Add("PPID", name);
                 list.Add("LENGTH", 10);
             }).DataItem["PPGNT"].ToString();
-            Assert.Equal("3", grant("HostSeq"));
+            Assert.Equal("1", grant("HostSeq"));
             Assert.Equal("0", grant("Unknown"));
             var formatted = Send(7, 25, top => top.Add("PPID", "HostSeq")).DataItem[0];
             Assert.Equal("TransferChamber", formatted["MDLN"].ToString());
             Assert.Equal(body, formatted[3][0][1]["PPARM1"].ToString());
+            Assert.Equal(0, Send(7, 25, top => top.Add("PPID", "Unknown")).DataItem[0].Count);
 
             Func<string, string> delete = name => Send(7, 17, top => top.AddList().Add("PPID", name)).DataItem["ACKC7"].ToString();
             Assert.Equal("1", delete("../HostSeq"));
@@ -211,12 +212,14 @@ namespace Torrozo.Tests
         public void AlarmsAndEventsReachTheHost()
         {
             EV.PostMessage("Test", EventEnum.DefaultAlarm, "boom");
-            Assert.True(Wait.Until(() => _gem.GetSentAlarms().Any(x => x.Tag == "DefaultAlarm" && x.DataItem[0]["ALTX"].ToString().Contains("boom"))));
+            EV.Notify("CarrierReadID", new System.Collections.Generic.Dictionary<string, string> { { "PortID", "P1" }, { "LotId", "Rail1:abc;" } });
+            Func<SECsMessage, bool> alarm = x => x.Stream == 5 && x.Tag == "DefaultAlarm" && x.DataItem[0]["ALTX"].ToString().Contains("boom");
+            Func<SECsMessage, bool> report = x => x.Stream == 6 && x.Function == 11 && x.DataItem[0][2]["LotId"].ToString() == "Rail1:abc;";
+            Assert.True(Wait.Until(() => _gem.GetSentMessages().Any(alarm) && _gem.GetSentMessages().Any(report)));
+            // The alarm goes out before the event queued after it.
+            Assert.True(_gem.GetSentMessages().FindIndex(x => alarm(x)) < _gem.GetSentMessages().FindIndex(x => report(x)));
             Rt.Do("AlarmResetFull");
             Assert.True(Wait.Until(() => _gem.GetSentAlarms().Last().Tag == "DefaultAlarm" && _gem.GetSentAlarms().Last().DataItem[0]["ALCD"].ToString() == "0"));
-
-            EV.Notify("CarrierReadID", new System.Collections.Generic.Dictionary<string, string> { { "PortID", "P1" }, { "LotId", "Rail1:abc;" } });
-            Assert.True(Wait.Until(() => _gem.GetSentMessages().Any(x => x.Stream == 6 && x.Function == 11 && x.DataItem[0][2]["LotId"].ToString() == "Rail1:abc;")));
         }
 
         [Fact]

@@ -260,19 +260,18 @@ namespace Torrozo.RT
                     case RtOperation.SwitchOnBuzzerAndRed:
                         SignalTower.SwitchOnBuzzerAndRed();
                         break;
-                    // Each PostMsg overwrites result, so only the TMEntity reset decides the
-                    // return value; earlier refusals are posted as messages but do not make the
-                    // call fail.
+                    // Each entity is asked in turn; a refusal of any reset is posted as a message
+                    // and makes the call fail, the other resets still go out.
                     case RtOperation.AlarmResetFull:
                         EV.ClearAlarmEvent();
                         result = this.PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.Reset, out reason);
 
-                        result = this.PostMsg<DeviceEntity, DeviceEntity.MSG>(DeviceEntity.MSG.Reset, out reason);
+                        result &= this.PostMsg<DeviceEntity, DeviceEntity.MSG>(DeviceEntity.MSG.Reset, out reason);
                         // The job entity is reset without a Check, so it is always posted.
                         Singleton<JobEntity>.Instance.PostMsg(JobEntity.MSG.Reset);
                         Singleton<FaManager>.Instance.ClearAlarm(null);
 
-                        result = this.PostMsg<TMEntity, TMEntity.MSG>(TMEntity.MSG.Reset, out reason);
+                        result &= this.PostMsg<TMEntity, TMEntity.MSG>(TMEntity.MSG.Reset, out reason);
                         break;
 
                     case RtOperation.SaveMagazineType:

@@ -293,8 +293,8 @@ namespace Torrozo.RT.FactoryAutomation
                         else
                         {
                             string sequenceName = trans.Primary.DataItem[0][3][0][1].ToString();
-                            string recipeId = trans.Primary.DataItem[0][3][1][1].ToString();
-                            string lotId = "";
+                            string recipeId = sequenceName;
+                            string lotId = trans.Primary.DataItem[0][3][1][1].ToString();
                             executedResult = _equipment.RunRecipe(recipeId, lotId, sequenceName, out reason);
                         }
                         break;
@@ -541,8 +541,8 @@ namespace Torrozo.RT.FactoryAutomation
         }
 
         /// <summary>
-        /// S7F1 load inquiry. The grant is 3 when the PPID already exists in the sequence list and
-        /// 0 otherwise.
+        /// S7F1 load inquiry. The grant is 1 (already have) when the PPID already exists in the
+        /// sequence list and 0 otherwise.
         /// </summary>
         private void Handle_S7F1(SECsPrimaryInEventArgs e)
         {
@@ -551,7 +551,7 @@ namespace Torrozo.RT.FactoryAutomation
                 LOG.Write("Handle_S7F1, Process Program Load Inquire");
                 string recipeName = e.Inputs.DataItem[0][0].Value.ToString();
                 List<string> recipeList = Singleton<RecipeFileManager>.Instance.GetSequenceNameList();
-                int status = 3;
+                int status = 1;
                 if (!recipeList.Contains(recipeName)) status = 0;
 
                 SECsMessage message = _gem.Services.CustomMessage.CreateMessage(7, 2, false);
@@ -638,7 +638,8 @@ namespace Torrozo.RT.FactoryAutomation
 
         /// <summary>
         /// S7F25 formatted upload. The reply list is PPID, MDLN, SOFTREV, then at index 3 a list of
-        /// one CCODE 1 entry whose parameters are PPARM1..n.
+        /// one CCODE 1 entry whose parameters are PPARM1..n. A recipe that can't be read is answered
+        /// with an empty list.
         /// </summary>
         private void Handle_S7F25(SECsPrimaryInEventArgs e)
         {
@@ -651,7 +652,7 @@ namespace Torrozo.RT.FactoryAutomation
                 message.DataItem.AddList();
                 string reason;
                 var recipe = GetRecipe(recipename, out reason);
-                if (recipe != null)
+                if (recipe.Count > 0 && !string.IsNullOrEmpty(recipe[0]))
                 {
                     message.DataItem[0].Add("PPID", recipename, SECsFormat.ASCII);
                     message.DataItem[0].Add("MDLN", _gem.EquipmentModel.Nameable.model, SECsFormat.ASCII);
@@ -718,9 +719,9 @@ namespace Torrozo.RT.FactoryAutomation
                 if (string.IsNullOrEmpty(content))
                 {
                     if (pathName.StartsWith("PMA") && !pathName.StartsWith(@"PMA\Process") && !pathName.StartsWith(@"PMA\Clean"))
-                        pathName = pathName.Replace("PMA", @"PMA\Process");
+                        pathName = @"PMA\Process" + pathName.Substring(3);
                     if (pathName.StartsWith("PMB") && !pathName.StartsWith(@"PMB\Process") && !pathName.StartsWith(@"PMB\Clean"))
-                        pathName = pathName.Replace("PMB", @"PMB\Process");
+                        pathName = @"PMB\Process" + pathName.Substring(3);
 
                     content = Singleton<RecipeFileManager>.Instance.LoadRecipe("", pathName, false);
                 }
@@ -1000,7 +1001,7 @@ namespace Torrozo.RT.FactoryAutomation
 
                     if (ev.IsAlarm)
                     {
-                        SetAlarm(ev.EventName, ev.Text);
+                        SetAlarm(ev.EventName, ev.Text).Wait();
                     }
                     else
                     {
@@ -1167,12 +1168,13 @@ namespace Torrozo.RT.FactoryAutomation
         }
 
         /// <summary>
-        /// Runs on a pool thread. The alarm description is replaced with text before the alarm is
-        /// set, so the host receives this text. Alarms not enabled are ignored.
+        /// Runs on a pool thread; the monitor waits for it, so the next item's data variables do
+        /// not reach this alarm's report. The alarm description is replaced with text before the
+        /// alarm is set, so the host receives this text. Alarms not enabled are ignored.
         /// </summary>
-        public void SetAlarm(string alarmTag, string text)
+        public Task SetAlarm(string alarmTag, string text)
         {
-            Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew(() =>
             {
                 System.Collections.ArrayList alarmCollection = _gem.GetAllEnabledAlarms();
                 if (alarmCollection.Contains(alarmTag))

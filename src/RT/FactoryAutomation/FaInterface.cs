@@ -13,12 +13,12 @@ namespace Torrozo.RT.FactoryAutomation
     }
 
     /// <summary>
-    /// What the host asks of the equipment. For PP-SELECT FaHost hands the LotId value first and
-    /// the RecipeId value as the sequence name.
+    /// What the host asks of the equipment. For PP-SELECT FaHost hands the RecipeId value as the
+    /// recipe id and the sequence name, and the LotId value as the lot id.
     /// </summary>
     public interface IHostCallback
     {
-        bool RunRecipe(string lotId, string reserved, string sequenceName, out string reason);
+        bool RunRecipe(string recipeId, string lotId, string sequenceName, out string reason);
         bool Start(out string reason);
         bool EnterStart(out string reason);
         bool EnterEnd(out string reason);

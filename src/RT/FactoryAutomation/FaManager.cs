@@ -55,7 +55,7 @@ namespace Torrozo.RT.FactoryAutomation
         /// Selects the recipe and lot on the chamber platform and marks the rails waiting for the
         /// host Successful with that recipe.
         /// </summary>
-        public bool RunRecipe(string lotId, string reserved, string sequenceName, out string reason)
+        public bool RunRecipe(string recipeId, string lotId, string sequenceName, out string reason)
         {
             reason = string.Empty;
             ChamberPlatformEntity.Instance.SetAutoRecipe(sequenceName, lotId);

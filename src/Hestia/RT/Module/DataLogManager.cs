@@ -165,8 +165,10 @@ namespace Torrozo.Hestia.RT.Module
                                 hisItem.dateTime = currentTime;
                                 hisItem.dbName = mapTables[i];
                                 // Any non-bool value goes through its string form. A value that
-                                // doesn't parse throws, and the outer catch ends the whole read.
-                                hisItem.value = float.Parse(dr[i].ToString());
+                                // doesn't parse is charted as 0, like a missing one.
+                                float value;
+                                float.TryParse(dr[i].ToString(), out value);
+                                hisItem.value = value;
                             }
                             hisItems.Add(hisItem);
                         }
