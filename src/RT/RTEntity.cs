@@ -316,7 +316,7 @@ namespace Torrozo.RT
             where TEntity : class, IEntity, new()
             where TMsg : struct
         {
-            if (!Singleton<TEntity>.Instance.Check((int)Convert.ToInt32(msg), out reason, objs))
+            if (!Singleton<TEntity>.Instance.Check(Convert.ToInt32(msg), out reason, objs))
             {
                 EV.PostMessage(ModuleName.RT.ToString(), EventEnum.DefaultError, reason);
                 return false;

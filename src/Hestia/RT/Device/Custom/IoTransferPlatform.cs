@@ -1011,10 +1011,10 @@ namespace Torrozo.Hestia.RT.Device.Custom
             AO_PB_CHB_Motor_push_in__place.Value = (float)_scPushBarChamberPushInPlace.Value;
             AO_PB_CHB_Motor_push_out__place.Value = (float)_scPushBarChamberPushOutPlace.Value;
             // The integer origin count is sent through a float output.
-            AO_TM_Origin_times.Value = (float)_scOriginTime.Value;
+            AO_TM_Origin_times.Value = _scOriginTime.Value;
             AO_Replace_the_feeding_box_place.Value = (float)_scReplaceTheFeedingBoxPlace.Value;
             // This output follows the interlock-check setting on every scan.
-            DO_Safe_door__singal_work.Value = (bool)_scCheckSafeInterlock.Value;
+            DO_Safe_door__singal_work.Value = _scCheckSafeInterlock.Value;
             _aoReplaceBoxTime.Value = (float)_scRepalceBoxTime.Value;
             
         }
