@@ -149,7 +149,7 @@ namespace Torrozo.RT.Module
         protected override bool Init()
         {
             initRoutine = new InitRoutine(ModuleName.System.ToString(), "初始化");
-            initRoutine.Initalize();
+            initRoutine.Initialize();
 
             return true;
         }

@@ -224,12 +224,12 @@ namespace Torrozo.Hestia.RT.Module
                 EV.PostMessage(ModuleName.ChamberPlatform.ToString(), EventEnum.PMRecipeErrorMessage, ModuleName.ChamberPlatform.ToString(), string.Format(Resources.RTEntity_Invoke_ErrorDuringReadRecipeFile0, recipeName));
                 return false;
             }
-            List<string> newRecipeConsts;
-            if (!RecipeFileManager.Instance.CheckRecipe(ModuleName.ChamberPlatform.ToString(), content, out newRecipeConsts))
+            List<string> checkResult;
+            if (!RecipeFileManager.Instance.CheckRecipe(ModuleName.ChamberPlatform.ToString(), content, out checkResult))
             {
                 EV.PostMessage(ModuleName.ChamberPlatform.ToString(), EventEnum.PMRecipeErrorMessage, ModuleName.ChamberPlatform.ToString(), string.Format(Resources.RTEntity_Invoke_RecipeFileContentNotValid0, recipeName));
                 string errorMessage = "";
-                foreach (var newMessage in newRecipeConsts)
+                foreach (var newMessage in checkResult)
                     errorMessage += newMessage;
                 EV.PostPopDialogMessage(EventLevel.Error, string.Format(Resources.RTEntity_Invoke_RecipeFileNotValid0, recipeName), errorMessage);
                 return false;

@@ -29,10 +29,10 @@ namespace Torrozo.Hestia.RT.Module
             // of one recipe add only one entry.
             for (int i = 0; i < ds.Tables[0].Rows.Count; ++i)
             {
-                string DataLogName = ds.Tables[0].Rows[i]["RecipeName"].ToString();
-                if (!result.Contains(DataLogName))
+                string recipeName = ds.Tables[0].Rows[i]["RecipeName"].ToString();
+                if (!result.Contains(recipeName))
                 {
-                    result.Add(DataLogName);
+                    result.Add(recipeName);
                 }
             }
             ds.Clear();
@@ -126,9 +126,9 @@ namespace Torrozo.Hestia.RT.Module
                     return hisItems;
 
                 DateTime currentTime = new DateTime();
-                Dictionary<int, string> mapTables = new Dictionary<int, string>();
+                Dictionary<int, string> mapColumns = new Dictionary<int, string>();
                 for (int i = 0; i < dsData.Tables[0].Columns.Count; i++)
-                    mapTables.Add(i, dsData.Tables[0].Columns[i].ColumnName);
+                    mapColumns.Add(i, dsData.Tables[0].Columns[i].ColumnName);
 
                 for (int j = 0; j < dsData.Tables[0].Rows.Count; ++j)
                 {
@@ -151,19 +151,19 @@ namespace Torrozo.Hestia.RT.Module
                             if (dr[i] is DBNull || dr[i] == null)
                             {
                                 hisItem.dateTime = currentTime;
-                                hisItem.dbName = mapTables[i];
+                                hisItem.dbName = mapColumns[i];
                                 hisItem.value = 0;
                             }
                             else if (dr[i] is bool)
                             {
                                 hisItem.dateTime = currentTime;
-                                hisItem.dbName = mapTables[i];
+                                hisItem.dbName = mapColumns[i];
                                 hisItem.value = (bool)dr[i] ? 1 : 0;
                             }
                             else
                             {
                                 hisItem.dateTime = currentTime;
-                                hisItem.dbName = mapTables[i];
+                                hisItem.dbName = mapColumns[i];
                                 // Any non-bool value goes through its string form. A value that
                                 // doesn't parse is charted as 0, like a missing one.
                                 float value;

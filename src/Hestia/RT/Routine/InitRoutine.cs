@@ -24,7 +24,7 @@ namespace Torrozo.Hestia.RT.Routine.RT
             _name = name;
         }
 
-        public void Initalize()
+        public void Initialize()
         {
         }
 

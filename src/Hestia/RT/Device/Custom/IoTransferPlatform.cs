@@ -51,7 +51,7 @@ namespace Torrozo.Hestia.RT.Device.Custom
         private SCItem<int> _scOriginTime;
         private SCItem<bool> _scCheckSafeInterlock;
         private SCItem<Double> _scReplaceTheFeedingBoxPlace;
-        private SCItem<Double> _scRepalceBoxTime;
+        private SCItem<Double> _scReplaceBoxTime;
         private readonly SCItem<bool> _scEnableScanner;
         private readonly SCItem<double> _scPHB_Scan_position;
 
@@ -565,7 +565,7 @@ namespace Torrozo.Hestia.RT.Device.Custom
         private GroupDiTrigger _triggers = new GroupDiTrigger();
         private F_TRIG _trigSafeDoorOpen = new F_TRIG();
         private DeviceTimer _timerReset = new DeviceTimer();
-        private readonly RD_TRIG _trigIsScanning2 = new RD_TRIG();
+        private readonly RD_TRIG _trigIsScanning = new RD_TRIG();
 
         #endregion
 
@@ -718,7 +718,7 @@ namespace Torrozo.Hestia.RT.Device.Custom
             _scOriginTime = base.ParseScNodeInteger("scOriginTime", node);
             _scCheckSafeInterlock = base.ParseScNodeBool("scCheckSafeInterlock", node);
             _scReplaceTheFeedingBoxPlace = base.ParseScNodeDouble("scReplaceTheFeedingBoxPlace", node);
-            _scRepalceBoxTime = base.ParseScNodeDouble("scReplaceBoxTime", node);
+            _scReplaceBoxTime = base.ParseScNodeDouble("scReplaceBoxTime", node);
             _scEnableScanner = base.ParseScNodeBool("scEnableScanner", node);
             _scPHB_Scan_position = ParseScNodeDouble("scPHB_Scan_position", node);
         }
@@ -1015,7 +1015,7 @@ namespace Torrozo.Hestia.RT.Device.Custom
             AO_Replace_the_feeding_box_place.Value = (float)_scReplaceTheFeedingBoxPlace.Value;
             // This output follows the interlock-check setting on every scan.
             DO_Safe_door__singal_work.Value = _scCheckSafeInterlock.Value;
-            _aoReplaceBoxTime.Value = (float)_scRepalceBoxTime.Value;
+            _aoReplaceBoxTime.Value = (float)_scReplaceBoxTime.Value;
             
         }
 
@@ -1035,7 +1035,7 @@ namespace Torrozo.Hestia.RT.Device.Custom
             _doScanFailed.Value = false;
             _trigSafeDoorOpen.RST = true;
             _doScanSucceeded.Value = false;
-            _trigIsScanning2.RST = true;
+            _trigIsScanning.RST = true;
 
             ResetPLCScanSignal();
             ClearRailScanner();
@@ -1134,7 +1134,7 @@ namespace Torrozo.Hestia.RT.Device.Custom
                 return -2;
 
             //3. get barcode of each rails -error 3
-            string nParam = "";
+            string railJobId = "";
             foreach (var r in _Rails)
             {
                 if (r == null)
@@ -1157,17 +1157,17 @@ namespace Torrozo.Hestia.RT.Device.Custom
                     // Each rail adds "name:tag;". For example, rails named R1 and R3 with tags A
                     // and B give "R1:A;R3:B;". This string is sent to the host as LotId and kept
                     // as RailJobID.
-                    nParam += $"{r.Name}:{r.MaterialTag};";
+                    railJobId += $"{r.Name}:{r.MaterialTag};";
                 }
             }
 
 
-            RailJobID = nParam;
+            RailJobID = railJobId;
             //4. notify host barcode
 
             var p1 = new SerializableDictionary<string, string>();
             p1.Add("PortID", Name ?? "");
-            p1.Add("LotId", nParam);
+            p1.Add("LotId", railJobId);
 
             // Host event carrying PortID (the device name, or empty if null) and the joined rail
             // tags. The host's answer arrives later through SetHostInfo.
@@ -1209,12 +1209,12 @@ namespace Torrozo.Hestia.RT.Device.Custom
                 _doScanSucceeded.Value = false;
                 _doScanFailed.Value = true;
 
-                foreach (var di in _Rails)
+                foreach (var rail in _Rails)
                 {
-                    if (di != null)
+                    if (rail != null)
                     {
-                        di.StopTrigScan();
-                        EV.PostMessage(Module, EventEnum.DefaultShow, di.Name + " 关闭扫码器");
+                        rail.StopTrigScan();
+                        EV.PostMessage(Module, EventEnum.DefaultShow, rail.Name + " 关闭扫码器");
                     }
 
                 }
