@@ -245,7 +245,6 @@ namespace Torrozo.RT.FactoryAutomation
             try
             {
                 bool executedResult = true;
-                string reason = string.Empty;
                 SECsMessage message = _gem.Services.CustomMessage.CreateMessage(2, 42, false);
                 message.DataItem.AddList();
                 if (executedResult)
@@ -517,9 +516,8 @@ namespace Torrozo.RT.FactoryAutomation
             {
                 // Only the text-body path raises RecipeSaveComplete. The binary path in
                 // DownLoadRecipeInByte does not raise it.
-                var eventName = EventRecipeSaveComplete;
                 var args = new SerializableDictionary<string, string>() { { "RecipeId", name } };
-                EV.Notify(eventName, args);
+                EV.Notify(EventRecipeSaveComplete, args);
             }
 
             return result;
@@ -617,7 +615,6 @@ namespace Torrozo.RT.FactoryAutomation
         {
             try
             {
-                var reason = string.Empty;
                 LOG.Write("Handle_S7F19, Request the transmission of the current equipment process program directory");
                 List<string> recipeList = Singleton<RecipeFileManager>.Instance.GetSequenceNameList();
                 SECsMessage message = _gem.Services.CustomMessage.CreateMessage(7, 20, false);
@@ -752,7 +749,6 @@ namespace Torrozo.RT.FactoryAutomation
                 for (int j = 0; j < stepNodes.Count; j++)
                 {
                     var parentElem = stepNodes[j] as XmlElement;
-                    var arrt = new Dictionary<string, string>();
                     foreach (XmlAttribute stepAttribute in parentElem.Attributes)
                     {
                         recipe.Add(String.Format("STEP{0}/{1}:{2}", j + 1, stepAttribute.Name, stepAttribute.Value));
@@ -783,7 +779,6 @@ namespace Torrozo.RT.FactoryAutomation
                 for (int j = 0; j < stepNodes.Count; j++)
                 {
                     var parentElem = stepNodes[j] as XmlElement;
-                    var arrt = new Dictionary<string, string>();
                     foreach (XmlAttribute stepAttribute in parentElem.Attributes)
                     {
                         recipe.Add(String.Format("STEP{0}/{1}:{2}", j + 1, stepAttribute.Name, stepAttribute.Value));
@@ -843,7 +838,6 @@ namespace Torrozo.RT.FactoryAutomation
             {
                 LOG.Write("Process host multiple terminal message");
                 List<string> terminalMessage = new List<string>();
-                string reason = string.Empty;
 
                 // Each text line of the S10F5 is taken from the second item of the top list, and
                 // each line is posted as its own notification.

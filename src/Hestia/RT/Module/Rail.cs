@@ -97,8 +97,7 @@ namespace Torrozo.Hestia.RT.Module
 
         internal static object GetRailData()
         {
-            var rail = new AITRailData();
-            return rail;
+            return new AITRailData();
         }
 
         public bool Initialize()
