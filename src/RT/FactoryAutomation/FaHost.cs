@@ -189,7 +189,7 @@ namespace Torrozo.RT.FactoryAutomation
 
         /// <summary>
         /// Reacts only when the control state actually differs from the last one seen, so repeated
-        /// notifications of the same state post nothing. Entering ONLINE_REMOTE posts message 1 to
+        /// notifications of the same state post nothing. Entering ONLINE_REMOTE posts SetAutoMode to
         /// the PM entity.
         /// </summary>
         private void _gem_ControlStateChanged(object sender, SECsEventArgs e)
@@ -200,7 +200,7 @@ namespace Torrozo.RT.FactoryAutomation
                 if (_state == ControlState.ONLINE_REMOTE)
                 {
                     EV.PostInfoLog("FA", Resources.HostControlModeChangeTo_stateNotifySystemChangeToAutoMode, (int)UiLogLevel.Lv2);
-                    Singleton<PMEntity>.Instance.PostMsg(1);
+                    Singleton<PMEntity>.Instance.PostMsg(PMEntity.MSG.SetAutoMode);
                 }
             }
         }
